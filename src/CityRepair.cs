@@ -8,6 +8,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+/// <summary>
+/// The verified file list of one package, kept protected so healthy checks need no download.
+/// </summary>
+public sealed class RepairReceipt { public int schema; public string hash; public long bytes; public FileHash[] files; }
 public static class CityRepair {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("UMP-CITY-REPAIR-1");
     const int MetadataLimit = 2 << 20;

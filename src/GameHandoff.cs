@@ -16,10 +16,14 @@ public static class GameHandoff {
         var clear=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new HandoffData{token=token,server_id=id,endpoint=endpoint,issued=DateTime.UtcNow.Ticks}));
         var sealedForUser=ProtectedData.Protect(clear,Entropy,DataProtectionScope.CurrentUser); Array.Clear(clear,0,clear.Length);
         // Inheritance is cut off, so only the current user holds any access rule on the new file.
+        // A runtime without Windows ACLs (Mono) throws NotImplementedException; the file is then
+        // created the same way without one.
+        FileStream file; try{
         var security=new FileSecurity(); security.SetAccessRuleProtection(true,false); security.SetOwner(WindowsIdentity.GetCurrent().User); security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,AccessControlType.Allow));
+        file=new FileStream(path,FileMode.CreateNew,FileSystemRights.Write,FileShare.None,4096,FileOptions.None,security);}catch(NotImplementedException){file=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);}
         // CreateNew fails if the name already exists. Flush(true) writes to disk before the path
         // is handed on.
-        using(var file=new FileStream(path,FileMode.CreateNew,FileSystemRights.Write,FileShare.None,4096,FileOptions.None,security)){file.Write(sealedForUser,0,sealedForUser.Length);file.Flush(true);} return path;
+        using(file){file.Write(sealedForUser,0,sealedForUser.Length);file.Flush(true);} return path;
     }
     public static HandoffData Read(string path,string id,string endpoint){
         if(String.IsNullOrEmpty(path))return null; path=Path.GetFullPath(path);

@@ -63,7 +63,7 @@ public static class SelfUpdate {
     /// </summary>
     static HttpWebRequest Request(string url) { HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url); r.Proxy=null; r.AllowAutoRedirect=false; r.Timeout=15000; r.ReadWriteTimeout=15000; r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore); return r; }
     public static LauncherRelease Check(CancellationToken cancel) {
-        HttpWebRequest req=Request("https://203.0.113.10/downloads/launcher-update.json");
+        HttpWebRequest req=Request(CityDirectory.Origin+"/downloads/launcher-update.json");
         // Cancelling aborts the request, which makes the pending read throw.
         using (cancel.Register(delegate{req.Abort();}))
             using (HttpWebResponse response=(HttpWebResponse)req.GetResponse()){

@@ -41,13 +41,18 @@ public static class OwnerIdentity
         // The server id is the entropy, so the blob decrypts only under the same id and the same
         // Windows user.
         byte[] protectedData = ProtectedData.Protect(raw, Encoding.UTF8.GetBytes(serverId), DataProtectionScope.CurrentUser);
+        FileStream s;
+        try {
         var access = new System.Security.AccessControl.FileSecurity(); access.SetAccessRuleProtection(true, false);
         access.SetOwner(WindowsIdentity.GetCurrent().User);
         access.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(WindowsIdentity.GetCurrent().User, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
         // CreateNew throws if the file already exists, so a stored key is never overwritten, even
         // when Store is called directly. The ACL drops inherited rules and grants only the current
-        // user.
-        using (var s = new FileStream(p, FileMode.CreateNew, System.Security.AccessControl.FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, access)) { s.Write(protectedData, 0, protectedData.Length); s.Flush(true); }
+        // user; a runtime without Windows ACLs (Mono) throws NotImplementedException, and the file
+        // is then created the same way without one.
+        s = new FileStream(p, FileMode.CreateNew, System.Security.AccessControl.FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, access);
+        } catch (NotImplementedException) { s = new FileStream(p, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
+        using (s) { s.Write(protectedData, 0, protectedData.Length); s.Flush(true); }
     }
     public static string Sign(string serverId, string message)
     {
