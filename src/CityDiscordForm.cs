@@ -50,7 +50,7 @@ public sealed class CityDiscordForm : Form
             // retry loading.
             if (linked) { DiscordUi.OpenCommunity(); return; }
             if (ready) await Begin();
-            else if (manual) { Process.Start(new ProcessStartInfo("https://discord.gg/ExampleInvite"){ UseShellExecute=true }); }
+            else if (manual) { DiscordUi.Open("https://discord.gg/ExampleInvite"); }
             else await LoadState(false);
         };
         fallback = new LinkLabel { Text="Vincular com código", Left=345, Top=319, Width=200, Height=25, LinkColor=UndergroundTheme.Muted, ActiveLinkColor=UndergroundTheme.Ink, Font=new Font("Segoe UI",9F) };
@@ -97,7 +97,7 @@ public sealed class CityDiscordForm : Form
             connect.Text = ready ? "  Conectar com Discord" : "  Entrar no Discord";
             if(manual){
                 details.Text = "Entre na comunidade e use /vincular. Depois, escolha\n“Vincular com código” para confirmar seu ID.";
-                if(openWhenLinked) Process.Start(new ProcessStartInfo("https://discord.gg/ExampleInvite"){ UseShellExecute=true });
+                if(openWhenLinked) DiscordUi.Open("https://discord.gg/ExampleInvite");
             }
         }
         catch(Exception ex){ if(!Gone){ status.Text=ex.Message; connect.Text="  Tentar novamente"; } }
@@ -125,7 +125,7 @@ public sealed class CityDiscordForm : Form
             // IDs.
             flow=result;
             string target = DiscordUi.OpenUrl(city, result.open_url);
-            var browser=new ProcessStartInfo(target); browser.UseShellExecute=true; Process.Start(browser);
+            DiscordUi.Open(target);
             status.Text="Confirme as contas no navegador.\nVocê pode fechar esta janela para cancelar.";
             connect.Text="  Aguardando confirmação…";
             // Polls every 3 seconds until the server's expiry, so 600 seconds allows about 200

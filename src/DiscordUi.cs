@@ -66,7 +66,16 @@ public static class DiscordUi
 
     public static void OpenCommunity()
     {
-        // Shell execute lets the system's default handler open the URL.
-        Process.Start(new ProcessStartInfo(GuildUrl) { UseShellExecute = true });
+        Open(GuildUrl);
+    }
+
+    /// <summary>
+    /// Shell execute lets the system's default handler open the URL. Mono on Linux finds
+    /// xdg-open but never runs it for a link, so there xdg-open is called directly.
+    /// </summary>
+    public static void Open(string url)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+        else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 }
