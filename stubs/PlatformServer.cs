@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Text.RegularExpressions;
 
 sealed class Account
@@ -61,9 +62,9 @@ static class PlatformServer
         // The exe lies in build/stubs/, so the package source is ../../stubs/city-package.
         string source = Path.GetFullPath(Path.Combine(here, "..", "..", "stubs", "city-package"));
         foreach (CityDefinition city in CityDirectory.All) {
-            CityPackage p = CityPackage.Build(city, city == CityDirectory.TurboCity ? "v146" : "v131", source, Path.Combine(here, "packages"), origin);
+            CityPackage p = CityPackage.Build(city, city == CityDirectory.TurboCity ? "v146" : "v131", source, origin);
             packages[city.ServerId] = p;
-            Console.WriteLine("Pacote de " + city.Name + ": " + p.Path + " (" + p.Bytes + " bytes, sha256 " + p.Sha256 + ")");
+            Console.WriteLine("Pacote de " + city.Name + ": " + p.FileName + " (" + p.Bytes + " bytes, sha256 " + p.Sha256 + ")");
         }
         var listener = new HttpListener();
         listener.Prefixes.Add(origin + "/");
@@ -98,7 +99,13 @@ static class PlatformServer
             response.StatusCode = reply.Status;
             response.ContentType = reply.Type;
             response.ContentLength64 = reply.Body.Length;
-            response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            // A package arrives at a modest pace, as over a player's connection, so the progress
+            // and Cancelar can be seen; everything else at once.
+            int piece = reply.Type == "application/zip" ? 1024 : Math.Max(reply.Body.Length, 1);
+            for (int at = 0; at < reply.Body.Length; at += piece) {
+                response.OutputStream.Write(reply.Body, at, Math.Min(piece, reply.Body.Length - at));
+                if (piece == 1024) Thread.Sleep(150);
+            }
             response.Close();
         } catch (Exception e) {
             // A client that went away must not stop the server.
@@ -114,7 +121,7 @@ static class PlatformServer
         if (method == "GET" && path.StartsWith("/packages/")) {
             CityPackage p = packages.Values.FirstOrDefault(x => "/packages/" + x.FileName == path);
             if (p == null) throw new Refusal(404, "Pacote não encontrado.");
-            return new Reply { Type = "application/zip", Body = File.ReadAllBytes(p.Path) };
+            return new Reply { Type = "application/zip", Body = p.Data };
         }
         if (method == "GET" && path == "/downloads/launcher-update.json") {
             // The main build writes the release record one folder above this exe.
