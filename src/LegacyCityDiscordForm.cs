@@ -50,9 +50,11 @@ public sealed class LegacyCityDiscordForm : Form
     {
         if (busy) return;
         string value = code.Text.Trim().ToUpperInvariant();
-        // Checked before any request, so a typo never reaches the platform.
-        if (value.Length == 0) { status.Text = "Digite o código que o /vincular mostrou."; return; }
-        if (!Regex.IsMatch(value, "^[A-Z0-9]{6,12}$")) { status.Text = "Código inválido. Use só as letras e os números que o /vincular mostrou."; return; }
+        // Checked before any request, so a typo never reaches the platform. Enter clicks the
+        // accept button, which takes the focus under Mono; the box gets it back after every try so
+        // a refused code can be retyped at once.
+        if (value.Length == 0) { status.Text = "Digite o código que o /vincular mostrou."; code.Focus(); return; }
+        if (!Regex.IsMatch(value, "^[A-Z0-9]{6,12}$")) { status.Text = "Código inválido. Use só as letras e os números que o /vincular mostrou."; code.Focus(); return; }
         Busy(true);
         status.Text = "Vinculando sua conta…";
         try {
@@ -69,6 +71,6 @@ public sealed class LegacyCityDiscordForm : Form
         }
         // A refusal shows the server's own message.
         catch (Exception ex) { if (!IsDisposed) status.Text = ex.Message; }
-        finally { Busy(false); }
+        finally { Busy(false); if (!IsDisposed) code.Focus(); }
     }
 }
