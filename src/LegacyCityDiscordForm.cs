@@ -59,11 +59,9 @@ public sealed class LegacyCityDiscordForm : Form
         status.Text = "Vinculando sua conta…";
         try {
             DiscordLinkInfo result = await Task.Run(()=>PlatformApi.Request<DiscordLinkInfo>(city,"/discord/link",new { server_id=city.ServerId, code=value },session.token));
-            // The answer must be this city's, for the signed-in character, and say linked.
-            if (result == null || result.server_id != city.ServerId)
-                throw new InvalidOperationException("A resposta não pertence à Turbo City.");
-            if (result.player_id != session.character.player_id)
-                throw new InvalidOperationException("O ID não corresponde à conta logada. Entre novamente na cidade.");
+            // The answer must be this city's, for the signed-in character, as in the browser flow,
+            // and say linked.
+            DiscordUi.Verify(city, session, result == null ? null : new DiscordConnectInfo { server_id = result.server_id, player_id = result.player_id }, true);
             if (!result.linked)
                 throw new InvalidOperationException("A cidade não confirmou o vínculo. Gere um novo código com /vincular.");
             status.Text = "Conta vinculada! O Discord " + result.discord_name + " está ligado a " + result.name + "  ·  ID " + result.player_id + ".";

@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 sealed class Account
 {
     public CityDefinition City;
-    public string User, Salt, Password, Id, Name, Code, DiscordId, DiscordName;
+    public string User, Password, Id, Name, Code, DiscordId, DiscordName;
     public int PlayerId;
 }
 
@@ -172,10 +172,9 @@ static class PlatformServer
         if (accounts.Any(a => a.City == city && String.Equals(a.User, user, StringComparison.OrdinalIgnoreCase))) throw new Refusal(409, "Este usuário já existe nesta cidade.");
         if (accounts.Any(a => a.City == city && String.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase))) throw new Refusal(409, "Este nome de personagem já está em uso nesta cidade.");
         var account = new Account {
-            City = city, User = user, Salt = Random(16, "0123456789abcdef"), Id = Guid.NewGuid().ToString("N"), Name = name,
+            City = city, User = user, Password = password, Id = Guid.NewGuid().ToString("N"), Name = name,
             PlayerId = accounts.Count(a => a.City == city) + 1, Code = Random(8, "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789")
         };
-        account.Password = Hash(account.Salt, password);
         accounts.Add(account);
         Console.WriteLine("Conta criada na " + city.Name + ": " + user + " / " + name + " (ID " + account.PlayerId + ")");
         // Only Turbo City has Discord; its bot would answer /vincular with this code.
@@ -188,7 +187,7 @@ static class PlatformServer
         CityDefinition city = City(Text(b, "server_id"));
         string user = Text(b, "username").Trim(), password = Text(b, "password");
         Account account = accounts.FirstOrDefault(a => a.City == city && String.Equals(a.User, user, StringComparison.OrdinalIgnoreCase));
-        if (account == null || account.Password != Hash(account.Salt, password)) throw new Refusal(401, "Usuário ou senha incorretos.");
+        if (account == null || account.Password != password) throw new Refusal(401, "Usuário ou senha incorretos.");
         return SignIn(account);
     }
 
@@ -339,12 +338,6 @@ static class PlatformServer
         int limit = 256 - 256 % alphabet.Length;
         while (s.Length < length) { random.GetBytes(one); if (one[0] < limit) s.Append(alphabet[one[0] % alphabet.Length]); }
         return s.ToString();
-    }
-
-    static string Hash(string salt, string password)
-    {
-        using (var kdf = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 10000))
-            return Convert.ToBase64String(kdf.GetBytes(32));
     }
 
     static Reply Json(object value, int status = 200) { return new Reply { Status = status, Body = Program.Utf8.GetBytes(Program.Json.Serialize(value)) }; }
