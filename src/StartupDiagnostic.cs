@@ -62,7 +62,7 @@ public static class StartupDiagnostic
                 return 0;
             } catch (FileNotFoundException) { return 2; }
             catch (DirectoryNotFoundException) { return 2; }
-            catch (Exception ex) { return (ex.HResult & 0xFFFF0000) == unchecked((int)0x80070000) ? ex.HResult & 0xFFFF : 1; }
+            catch (Exception ex) { return (ex.HResult & unchecked((int)0xFFFF0000)) == unchecked((int)0x80070000) ? ex.HResult & 0xFFFF : 1; }
         }
         var lines = new List<string>();
         Action<string, Func<bool>> check = (name, test) => {
@@ -70,6 +70,8 @@ public static class StartupDiagnostic
         };
         check("Component probe reads the launcher", () => Probe(Application.ExecutablePath) == 0);
         check("Component probe reports a missing file", () => Probe(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".asi")) == 2);
+        // A folder cannot be opened as a file: access denied, 5.
+        check("Component probe reports access denied", () => Probe(Path.GetDirectoryName(Application.ExecutablePath)) == 5);
         check("Missing network bridge reads as a fault", () => NetworkState(Guid.NewGuid().ToString("N"), 1) == 0);
         File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "component-selftest.txt"), lines.ToArray());
         return lines.Exists(x => x.StartsWith("FAIL")) ? 1 : 0;
