@@ -127,9 +127,7 @@ public static class PackageInstaller
         PreparationDiagnostics.RequireStorage(catalog.bytes, Free(library));
         string partial = target + "." + Guid.NewGuid().ToString("N") + ".partial";
         try {
-            var request = (HttpWebRequest)WebRequest.Create(catalog.package_url);
-            request.Proxy = null; request.AllowAutoRedirect = false; request.Timeout = 15000; request.ReadWriteTimeout = 15000;
-            request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+            HttpWebRequest request = SelfUpdate.Request(catalog.package_url);
             if (!String.IsNullOrEmpty(token)) request.Headers["Authorization"] = "Bearer " + token;
             progress(10, "Baixando a " + city.Name + "…");
             // Cancelling aborts the request, which makes the pending read throw.

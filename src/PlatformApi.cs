@@ -26,9 +26,7 @@ public static class PlatformApi
     public static T Request<T>(CityDefinition city, string path, object body, string token)
     {
         // The same request settings as SelfUpdate: no proxy, no redirects, bounded waits.
-        var r = (HttpWebRequest)WebRequest.Create(city.Origin + path);
-        r.Proxy = null; r.AllowAutoRedirect = false; r.Timeout = 15000; r.ReadWriteTimeout = 15000;
-        r.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+        HttpWebRequest r = SelfUpdate.Request(city.Origin + path);
         r.Accept = "application/json";
         if (!String.IsNullOrEmpty(token)) r.Headers["Authorization"] = "Bearer " + token;
         if (body != null) {

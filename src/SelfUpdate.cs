@@ -61,7 +61,7 @@ public static class SelfUpdate {
     /// <summary>
     /// Redirects are not followed, so a 3xx response fails the OK status check in callers.
     /// </summary>
-    static HttpWebRequest Request(string url) { HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url); r.Proxy=null; r.AllowAutoRedirect=false; r.Timeout=15000; r.ReadWriteTimeout=15000; r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore); return r; }
+    internal static HttpWebRequest Request(string url) { HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url); r.Proxy=null; r.AllowAutoRedirect=false; r.Timeout=15000; r.ReadWriteTimeout=15000; r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore); return r; }
     public static LauncherRelease Check(CancellationToken cancel) {
         HttpWebRequest req=Request(CityDirectory.Origin+"/downloads/launcher-update.json");
         // Cancelling aborts the request, which makes the pending read throw.
