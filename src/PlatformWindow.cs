@@ -121,10 +121,11 @@ public sealed class PlatformWindow : Form {
         if(!preview) Shown += async (s,e)=>{
             if(Entry.UpdatedTransaction!=null) SelfUpdate.Acknowledge(Entry.UpdatedTransaction);
             string lastError=SelfUpdate.LastError();
-            if(lastError!=null) status.Text=lastError;
             // Recovered starts skip the launcher check. Otherwise the city is checked only when no
             // self-update began.
             if(Entry.Recovered || !await UpdateLauncher(false)) await CheckSelected();
+            // Shown after the checks, whose own status lines would hide it.
+            if(lastError!=null && !IsDisposed) status.Text=lastError;
         };
         // While an operation runs, closing is refused and cancellation is requested instead. Code
         // that closes on purpose clears working first so this handler lets the window go.
@@ -347,8 +348,9 @@ public sealed class PlatformWindow : Form {
     void ChooseLibrary() {
         if(working) return;
         using(FolderBrowserDialog dialog=new FolderBrowserDialog{Description="Escolha onde guardar a cidade. O launcher criará uma pasta Underground Multiplayer.",SelectedPath=settings.library}) {
-            // Installs go into an "Underground Multiplayer" subfolder of the chosen folder.
-            if(dialog.ShowDialog(this)==DialogResult.OK) { settings.library=Path.Combine(dialog.SelectedPath,"Underground Multiplayer"); SaveSettings(); RenderCity(); }
+            // Installs go into an "Underground Multiplayer" subfolder of the chosen folder. OK on
+            // the current library, where the dialog opens, keeps it rather than nesting another.
+            if(dialog.ShowDialog(this)==DialogResult.OK && !string.Equals(Path.GetFullPath(dialog.SelectedPath).TrimEnd(Path.DirectorySeparatorChar),Path.GetFullPath(settings.library).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase)) { settings.library=Path.Combine(dialog.SelectedPath,"Underground Multiplayer"); SaveSettings(); RenderCity(); }
         }
     }
 
@@ -356,7 +358,7 @@ public sealed class PlatformWindow : Form {
         if(working) return false;
         using(OpenFileDialog dialog=new OpenFileDialog{Title="Selecione o speed2.exe do seu NFS Underground 2",Filter="Need for Speed Underground 2|speed2.exe",FileName="speed2.exe"}) {
             if(dialog.ShowDialog(this)==DialogResult.OK) {
-                try { settings.original=Path.GetDirectoryName(dialog.FileName); PackageInstaller.ValidateGame(settings.original); SaveSettings(); return true; }
+                try { string folder=Path.GetDirectoryName(dialog.FileName); PackageInstaller.ValidateGame(folder); settings.original=folder; SaveSettings(); return true; }
                 catch(Exception exception){status.Text=exception.Message;}
             }
         }
