@@ -40,7 +40,7 @@ public static class CityTests
                 expect(Snapshot(original) == before, "original changed");
                 expect(Directory.GetDirectories(Path.Combine(f.library, "Cities")).Length == 1, "staging left behind");
             });
-            check("Install refuses an incomplete original and leaves no city", () => {
+            check("Install refuses an incomplete original, or a library inside it, and leaves no city", () => {
                 var f = CityRepairTests.Create(root);
                 PackageInstaller.RemoveOwned(f.root, Path.Combine(f.library, "Cities"));
                 string original = Original(root); Directory.Delete(Path.Combine(original, "TRACKS"), true);
@@ -48,6 +48,12 @@ public static class CityTests
                 try { PackageInstaller.Install(f.catalog, "", original, f.library, CancellationToken.None, (n, s) => { }); } catch (Exception ex) { refused = ex; }
                 expect(refused != null && PreparationDiagnostics.Capture(refused).step == "source_game", "not refused at source_game");
                 expect(Directory.GetFileSystemEntries(Path.Combine(f.library, "Cities")).Length == 0, "something left under Cities");
+                // The package is cached in the inner library, so only the overlap can stop it.
+                original = Original(root); string inner = Path.Combine(original, "Biblioteca");
+                Directory.CreateDirectory(Path.Combine(inner, "Downloads")); File.Copy(f.zip, Path.Combine(inner, "Downloads", f.catalog.sha256 + ".zip"));
+                refused = null;
+                try { PackageInstaller.Install(f.catalog, "", original, inner, CancellationToken.None, (n, s) => { }); } catch (Exception ex) { refused = ex; }
+                expect(refused != null && PreparationDiagnostics.Capture(refused).reason == "overlapping_folders", "library inside the game accepted");
             });
             check("Catalog of another city refused", () => {
                 var f = CityRepairTests.Create(root);
@@ -94,6 +100,8 @@ public static class CityTests
                 expect(CityStartupWatch.Run(new[] { "--watch-city", pid, city, result }) == 0 && File.ReadAllText(result) == "ready", "ready start not seen");
                 File.WriteAllText(log, "AUTOJOIN: requested explicit RPTESTE profile loading.\nAUTOJOIN: timed out; menus restored.\n");
                 expect(CityStartupWatch.Run(new[] { "--watch-city", pid, city, result }) == 1 && File.ReadAllText(result).Contains("phase 2"), "timed-out start taken as ready");
+                File.WriteAllText(result, "ready");
+                expect(CityStartupWatch.Run(new[] { "--watch-city", "x", city, result }) == 1 && File.ReadAllText(result) != "ready", "earlier result left for a bad PID");
             });
             check("Theme preview renders the main window", () => {
                 string png = Path.Combine(root, "theme.png");

@@ -296,7 +296,12 @@ public static class PackageInstaller
         string work = Guid.NewGuid().ToString("N");
         string staging = SafePath(cities, "staging-" + work), package = SafePath(cities, "package-" + work);
         try {
-            PreparationDiagnostics.Step("source_game", () => { progress(1, "Conferindo o seu jogo original…"); ValidateGame(original); SpeechAssets.Require(original); });
+            PreparationDiagnostics.Step("source_game", () => {
+                progress(1, "Conferindo o seu jogo original…"); ValidateGame(original); SpeechAssets.Require(original);
+                // A library inside the game would be copied into the city with the game's files.
+                if ((Path.GetFullPath(library).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(original).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    throw PreparationDiagnostics.Failure("source_game", "overlapping_folders", "A pasta de instalação não pode ficar dentro do jogo original. Escolha outra em Pasta de instalação.");
+            });
             string[] game = PreparationDiagnostics.Step("source_scan", () => GameFiles(original));
             PreparationDiagnostics.Step("storage", () => {
                 // The package is unpacked beside its download, and the game is copied once more.

@@ -111,9 +111,11 @@ public static class CityStartupWatch
     public static int Run(string[] args)
     {
         int pid; DateTime started;
-        if (!int.TryParse(args[1], out pid)) return 1;
+        if (!int.TryParse(args[1], out pid)) { File.WriteAllText(args[3], "not ready: no client " + args[1]); return 1; }
         try { using (Process client = Process.GetProcessById(pid)) started = client.StartTime.ToUniversalTime(); }
         catch (ArgumentException) { File.WriteAllText(args[3], "not ready: no client " + pid); return 1; }
+        // The client exited between the lookup and reading its start time.
+        catch (InvalidOperationException) { File.WriteAllText(args[3], "not ready: no client " + pid); return 1; }
         string ended;
         StartupProgress progress = Follow(pid, started, args[2], out ended);
         File.WriteAllText(args[3], progress.Ready ? "ready" : "not ready: phase " + progress.Phase + ", " + ended);
