@@ -12,7 +12,7 @@ public static class CityConfigRepair {
         if (manifest == null || manifest.files == null) throw new InvalidDataException("Manifesto de compatibilidade inválido.");
         // Returns null when the manifest has no entry for the file, and throws when it has more
         // than one.
-        return manifest.files.SingleOrDefault(x => string.Equals(x.path, Relative, StringComparison.OrdinalIgnoreCase));
+        return manifest.files.SingleOrDefault(x => string.Equals((x.path ?? "").Replace('\\', '/'), Relative, StringComparison.OrdinalIgnoreCase));
     }
     public static bool NeedsRepair(string root) {
         var expected = Expected(root); if (expected == null) return false;
@@ -33,7 +33,7 @@ public static class CityConfigRepair {
         PackageInstaller.VerifyInstall(root, cancel);
     }
     static ZipArchiveEntry Entry(ZipArchive zip, string name) {
-        var entry = zip.Entries.SingleOrDefault(x => string.Equals(x.FullName, name, StringComparison.OrdinalIgnoreCase));
+        var entry = zip.Entries.SingleOrDefault(x => string.Equals(x.FullName.Replace('\\', '/'), name, StringComparison.OrdinalIgnoreCase));
         // The entry must be unique and between 1 byte and 1 MiB (1048576 bytes).
         if (entry == null || entry.Length < 1 || entry.Length > 1024 * 1024) throw new InvalidDataException("Configuração ausente ou inválida no pacote.");
         return entry;

@@ -140,6 +140,19 @@ public static class CityConfigRepairTests
             if (File.ReadAllText(f.Config) != "keep me" || Backups(f).Length != 0) throw new Exception("Untrusted package changed file");
         });
 
+        test("Package and manifest written with backslashes restore the configuration", delegate {
+            // A package zipped on Windows may separate with \, which install already reads.
+            Fixture f = Create(root); File.WriteAllText(f.Config, "changed during game");
+            string compat = File.ReadAllText(Path.Combine(f.Root, "Launcher", "compatibility.json")).Replace("scripts/", "scripts\\\\");
+            Write(Path.Combine(f.Root, "Launcher", "compatibility.json"), compat);
+            using (ZipArchive zip = ZipFile.Open(f.Zip, ZipArchiveMode.Update)) {
+                zip.GetEntry("Launcher/compatibility.json").Delete(); Add(zip, "Launcher/compatibility.json", compat);
+                zip.GetEntry("Atualizacao-do-jogo/scripts/NFSU2ExtraOptionsSettings.ini").Delete(); Add(zip, "Atualizacao-do-jogo\\scripts\\NFSU2ExtraOptionsSettings.ini", f.Original);
+            }
+            CityConfigRepair.Restore(f.Root, f.Zip, PackageInstaller.Hash(f.Zip), new FileInfo(f.Zip).Length, CancellationToken.None);
+            if (File.ReadAllText(f.Config) != f.Original) throw new Exception("Backslash package not restored");
+        });
+
         test("Config payload hash is enforced even for a correctly hashed ZIP", delegate {
             Fixture f = Create(root); File.WriteAllText(f.Config, "keep me");
             // The zip is changed after the catalog was built. The fresh hash and length passed
