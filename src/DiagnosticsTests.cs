@@ -34,6 +34,8 @@ public static class DiagnosticsTests {
             // "event", not under its field name.
             var decoded=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(RemoteDiagnostics.Serialize(diagnostic)); Expect(decoded.Count==17&&decoded.ContainsKey("event")&&!decoded.ContainsKey("eventName"),"allowlisted wire schema");
             File.WriteAllText(Path.ChangeExtension(output,"json"),RemoteDiagnostics.Serialize(diagnostic));
+            var failure=RemoteDiagnostics.New(new CityCatalog{server_id=city.ServerId,version="v131",sha256=new string('3',64)},Guid.NewGuid().ToString("N"),"prepare_failed"); failure.preparation=PreparationDiagnostics.Capture(new IOException("x"));
+            Expect(PreparationDiagnostics.UserText(new IOException("x"),failure).Contains(" · ValreTor v131")&&File.ReadAllText(PreparationDiagnostics.LocalRecord(failure,new IOException("x"))).StartsWith("ValreTor - "),"failure names its own city");
             var account=new string('a',32); RemoteDiagnostics.Queue(city,account,diagnostic);
             var files=Directory.GetFiles(root,"*.dat",SearchOption.AllDirectories); Expect(files.Length==1,"persistent report queued");
             // The event name must not appear in clear text in the queued file.

@@ -127,7 +127,7 @@ public static class PreparationDiagnostics
             Directory.CreateDirectory(folder);
             string message = ex.Message ?? "";
             if (message.Length > 4000) message = message.Substring(0, 4000);
-            string text = "Turbo City - falha ao preparar\r\n" +
+            string text = ev.cityName + " - falha ao preparar\r\n" +
                 DateTime.UtcNow.ToString("o") + "\r\n" +
                 "Launcher: " + ev.launcher + " | Cidade: " + ev.city + "\r\n" +
                 "Registro: " + ev.id + "\r\n" +
@@ -148,21 +148,21 @@ public static class PreparationDiagnostics
         if (String.IsNullOrWhiteSpace(text)) text = "Não foi possível preparar os arquivos da cidade.";
         if (text.Length > 4000) text = text.Substring(0, 4000);
         return text + "\r\n\r\nO jogo ainda não foi iniciado. Seus saves foram preservados." +
-            "\r\n\r\nLauncher v" + ev.launcher + " · Turbo City " + ev.city +
+            "\r\n\r\nLauncher v" + ev.launcher + " · " + ev.cityName + " " + ev.city +
             "\r\nCódigo: 0x" + ev.code.ToString("X8") + " · Registro: " + ev.id;
     }
     public static void Show(From.IWin32Window owner, Exception ex, DiagnosticEvent ev)
     {
         string text = UserText(ex, ev);
-        using (var f = new PreparationErrorForm(text)) f.ShowDialog(owner);
+        using (var f = new PreparationErrorForm(text, ev.cityName)) f.ShowDialog(owner);
     }
 }
 
 public sealed class PreparationErrorForm : From.Form
 {
-    public PreparationErrorForm(string message)
+    public PreparationErrorForm(string message, string city)
     {
-        Text = "Não foi possível abrir a Turbo City";
+        Text = "Não foi possível abrir a " + city;
         StartPosition = From.FormStartPosition.CenterParent;
         ShowInTaskbar = false;
         MinimizeBox = false;
@@ -231,6 +231,10 @@ public sealed class DiagnosticEvent
     public uint code;
     public DiagnosticFile[] files = new DiagnosticFile[0];
     public PreparationDetail preparation;
+    /// <summary>
+    /// The city's name for the local record and the dialog; Payload leaves it out.
+    /// </summary>
+    public string cityName;
     public Dictionary<string, object> Payload()
     {
         var p = new Dictionary<string, object> {
@@ -267,7 +271,8 @@ public static class RemoteDiagnostics
     }
     public static DiagnosticEvent New(CityCatalog c, string launch, string kind)
     {
-        return new DiagnosticEvent { launch = launch, eventName = kind, city = c.version, package = c.sha256 };
+        CityDefinition known = Array.Find(CityDirectory.All, x => x.ServerId == c.server_id);
+        return new DiagnosticEvent { launch = launch, eventName = kind, city = c.version, package = c.sha256, cityName = known == null ? "" : known.Name };
     }
     static string Folder(CityDefinition city, string actor)
     {
