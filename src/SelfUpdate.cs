@@ -121,9 +121,10 @@ public static class SelfUpdate {
     static Mutex Lock() { Mutex m=new Mutex(false,MutexName); bool ok=false; try{ try{ ok=m.WaitOne(10000); }catch(AbandonedMutexException){ ok=true; } if(!ok) throw new IOException("Outro launcher está aberto. Tente atualizar depois."); return m; } catch { m.Dispose(); throw; } }
     static void WaitParent(int pid,long ticks) {
         // A different start time means the parent already exited and the id was reused.
-        // ArgumentException means no such process exists.
+        // ArgumentException means no such process exists; InvalidOperationException that it
+        // exited while being read.
         try { using(Process p=Process.GetProcessById(pid)) { if (p.StartTime.ToUniversalTime().Ticks!=ticks) return; if (!SamePath(p.MainModule.FileName,Target)) throw new IOException("Processo de atualização inválido."); if (!p.WaitForExit(30000)) throw new IOException("Feche o launcher para concluir a atualização."); } }
-        catch (ArgumentException) { }
+        catch (ArgumentException) { } catch (InvalidOperationException) { }
     }
     /// <summary>
     /// Runs in the new launcher. ready.txt is written only after the file on disk matches the
@@ -154,8 +155,9 @@ public static class SelfUpdate {
             // checked again right before the swap.
             using(Mutex m=Lock()) { try { if (GameRunning()) throw new IOException("A atualização foi adiada porque o jogo está aberto."); if(PackageInstaller.Hash(Target)!=state.oldHash || VersionOf(Target)!=state.oldVersion) throw new IOException("O launcher mudou durante a atualização."); VerifyFile(r,Item(id,"payload.exe")); File.Replace(Item(id,"payload.exe"),Target,previous); replaced=true; } finally { m.ReleaseMutex(); } }
             opened=Start(Target,"--updated "+id); Stopwatch wait=Stopwatch.StartNew(); bool confirmed=false;
-            // Polls every 100 ms for up to 30 s, and stops early if the new launcher exits.
-            while(wait.ElapsedMilliseconds<30000) { if(File.Exists(Item(id,"ready.txt")) && File.ReadAllText(Item(id,"ready.txt"))==r.sha256) { confirmed=true; break; } if(opened.HasExited) break; Thread.Sleep(100); }
+            // Polls every 100 ms for up to 30 s, and stops early if the new launcher exits. A read
+            // that meets the new launcher still writing ready.txt waits for the next poll.
+            while(wait.ElapsedMilliseconds<30000) { try { if(File.Exists(Item(id,"ready.txt")) && File.ReadAllText(Item(id,"ready.txt"))==r.sha256) { confirmed=true; break; } } catch(IOException) {} if(opened.HasExited) break; Thread.Sleep(100); }
             if(!confirmed) throw new IOException("A nova versão não confirmou a inicialização.");
             File.WriteAllText(Item(id,"result.txt"),"SUCCESS v"+r.version); return 0;
         } catch(Exception ex) {
