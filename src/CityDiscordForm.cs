@@ -50,7 +50,7 @@ public sealed class CityDiscordForm : Form
             // retry loading.
             if (linked) { DiscordUi.OpenCommunity(); return; }
             if (ready) await Begin();
-            else if (manual) { DiscordUi.Open("https://discord.gg/ExampleInvite"); }
+            else if (manual) { DiscordUi.Open(DiscordUi.InviteUrl); }
             else await LoadState(false);
         };
         fallback = new LinkLabel { Text="Vincular com código", Left=345, Top=319, Width=200, Height=25, LinkColor=UndergroundTheme.Muted, ActiveLinkColor=UndergroundTheme.Ink, Font=new Font("Segoe UI",9F) };
@@ -80,7 +80,7 @@ public sealed class CityDiscordForm : Form
             DiscordConnectInfo current = await Task.Run(LoadCurrent);
             // The form may have closed while the request ran.
             if(Gone) return;
-            DiscordUi.Verify(city, session, current, current.linked);
+            DiscordUi.Verify(city, session, current, current != null && current.linked);
             // On the initial load, an account that is already linked opens the community and
             // closes the dialog.
             if(current.linked){ ShowLinked(); if(openWhenLinked){ DiscordUi.OpenCommunity(); Close(); } return; }
@@ -97,7 +97,7 @@ public sealed class CityDiscordForm : Form
             connect.Text = ready ? "  Conectar com Discord" : "  Entrar no Discord";
             if(manual){
                 details.Text = "Entre na comunidade e use /vincular. Depois, escolha\n“Vincular com código” para confirmar seu ID.";
-                if(openWhenLinked) DiscordUi.Open("https://discord.gg/ExampleInvite");
+                if(openWhenLinked) DiscordUi.Open(DiscordUi.InviteUrl);
             }
         }
         catch(Exception ex){ if(!Gone){ status.Text=ex.Message; connect.Text="  Tentar novamente"; } }
