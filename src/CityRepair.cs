@@ -79,7 +79,7 @@ public static class CityRepair {
         var m = new Dictionary<string,ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase); long total=0;
         if (zip.Entries.Count > EntryLimit) throw new InvalidDataException("Pacote excessivo.");
         foreach (var e in zip.Entries) {
-            if (e.FullName.EndsWith("/")) continue;
+            if (e.FullName.EndsWith("/") || e.FullName.EndsWith("\\")) continue;
             string n=e.FullName.Replace('\\','/'); PackageInstaller.SafePath(root,n);
             // The upper 16 bits of the external attributes hold a Unix mode, and 0xA000 marks a
             // symbolic link. The running total is checked entry by entry against the 8 GiB limit.

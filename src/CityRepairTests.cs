@@ -89,6 +89,13 @@ public static class CityRepairTests {
 			rejects(delegate { CityRepair.RepairArchive(f.root, f.zip, f.catalog, CancellationToken.None, delegate {}); });
 			if(File.ReadAllText(a)!="keep account" || File.ReadAllText(b)!="keep loader") throw new Exception("Partial repair committed");
 		});
+		test("Package with a backslash folder entry repairs", delegate {
+			// A zip made on Windows may mark an empty folder with \.
+			Fixture f = Create(root); Write(PathOf(f, "Jogo/dinput8.dll"), "damaged");
+			using(ZipArchive z=ZipFile.Open(f.zip,ZipArchiveMode.Update)) z.CreateEntry("Atualizacao-do-jogo\\vazio\\");
+			f.catalog.sha256=PackageInstaller.Hash(f.zip); f.catalog.bytes=new FileInfo(f.zip).Length;
+			if(CityRepair.RepairArchive(f.root, f.zip, f.catalog, CancellationToken.None, delegate {}) != 1) throw new Exception("Wrong repair count"); Check(f);
+		});
 		test("Cancellation during commit rolls back all applied files", delegate {
 			Fixture f=Create(root); string a=PathOf(f,"Jogo/scripts/01_NFSU2Account.asi"), b=PathOf(f,"Jogo/dinput8.dll"); Write(a,"old account"); File.Delete(b); CancellationTokenSource c=new CancellationTokenSource();
 			// Cancelling on the first "Reparando" progress message stops the repair during the

@@ -161,7 +161,7 @@ public static class PackageInstaller
             long total = 0;
             if (archive.Entries.Count > EntryLimit) throw new InvalidDataException("Pacote excessivo.");
             foreach (ZipArchiveEntry entry in archive.Entries) {
-                if (entry.FullName.EndsWith("/")) continue;
+                if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
                 string path;
                 try { path = SafePath(destination, entry.FullName); } catch (ArgumentException) { throw new InvalidDataException("Caminho inválido no pacote: " + entry.FullName); }
                 // 0xA000 in the Unix mode bits marks a symbolic link.
