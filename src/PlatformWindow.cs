@@ -350,7 +350,7 @@ public sealed class PlatformWindow : Form {
         using(FolderBrowserDialog dialog=new FolderBrowserDialog{Description="Escolha onde guardar a cidade. O launcher criará uma pasta Underground Multiplayer.",SelectedPath=settings.library}) {
             // Installs go into an "Underground Multiplayer" subfolder of the chosen folder. OK on
             // the current library, where the dialog opens, keeps it rather than nesting another.
-            if(dialog.ShowDialog(this)==DialogResult.OK && !string.Equals(Path.GetFullPath(dialog.SelectedPath).TrimEnd(Path.DirectorySeparatorChar),Path.GetFullPath(settings.library).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase)) { settings.library=Path.Combine(dialog.SelectedPath,"Underground Multiplayer"); SaveSettings(); RenderCity(); }
+            if(dialog.ShowDialog(this)==DialogResult.OK && !SelfUpdate.SamePath(dialog.SelectedPath,settings.library)) { settings.library=Path.Combine(dialog.SelectedPath,"Underground Multiplayer"); SaveSettings(); RenderCity(); }
         }
     }
 

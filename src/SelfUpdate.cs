@@ -112,7 +112,7 @@ public static class SelfUpdate {
         // identify this process even if the id is later reused.
         File.Copy(Target,Item(id,"updater.exe"),false); using(Process current=Process.GetCurrentProcess()) Start(Item(id,"updater.exe"),"--apply-update "+id+" "+current.Id+" "+current.StartTime.ToUniversalTime().Ticks);
     }
-    static bool SamePath(string a,string b) { return string.Equals(Path.GetFullPath(a),Path.GetFullPath(b),StringComparison.OrdinalIgnoreCase); }
+    internal static bool SamePath(string a,string b) { return string.Equals(Path.GetFullPath(a),Path.GetFullPath(b),StringComparison.OrdinalIgnoreCase); }
     static Process Start(string exe,string args){ return Process.Start(new ProcessStartInfo{FileName=exe,Arguments=args,WorkingDirectory=Path.GetDirectoryName(exe),UseShellExecute=false}); }
     /// <summary>
     /// Waits up to 10 s. An abandoned mutex counts as acquired. The caller must release and dispose
