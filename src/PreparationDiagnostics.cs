@@ -4,8 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using From = System.Windows.Forms;
-using Shell = System.Diagnostics;
+using Forms = System.Windows.Forms;
 
 public sealed class PreparationDetail
 {
@@ -151,40 +150,40 @@ public static class PreparationDiagnostics
             "\r\n\r\nLauncher v" + ev.launcher + " · " + ev.cityName + " " + ev.city +
             "\r\nCódigo: 0x" + ev.code.ToString("X8") + " · Registro: " + ev.id;
     }
-    public static void Show(From.IWin32Window owner, Exception ex, DiagnosticEvent ev)
+    public static void Show(Forms.IWin32Window owner, Exception ex, DiagnosticEvent ev)
     {
         string text = UserText(ex, ev);
         using (var f = new PreparationErrorForm(text, ev.cityName)) f.ShowDialog(owner);
     }
 }
 
-public sealed class PreparationErrorForm : From.Form
+public sealed class PreparationErrorForm : Forms.Form
 {
     public PreparationErrorForm(string message, string city)
     {
         Text = "Não foi possível abrir a " + city;
-        StartPosition = From.FormStartPosition.CenterParent;
+        StartPosition = Forms.FormStartPosition.CenterParent;
         ShowInTaskbar = false;
         MinimizeBox = false;
         MaximizeBox = false;
-        FormBorderStyle = From.FormBorderStyle.FixedDialog;
-        AutoScaleMode = From.AutoScaleMode.Dpi;
+        FormBorderStyle = Forms.FormBorderStyle.FixedDialog;
+        AutoScaleMode = Forms.AutoScaleMode.Dpi;
         ClientSize = new System.Drawing.Size(600, 335);
         BackColor = System.Drawing.Color.FromArgb(16, 24, 29);
         ForeColor = System.Drawing.Color.White;
         Font = new System.Drawing.Font("Segoe UI", 10);
-        var title = new From.Label { Text = "Não foi possível preparar o jogo", Dock = From.DockStyle.Top, Height = 50,
-            Padding = new From.Padding(16), Font = new System.Drawing.Font("Segoe UI", 12, System.Drawing.FontStyle.Bold) };
-        var box = new From.TextBox { Text = message, Multiline = true, ReadOnly = true, Dock = From.DockStyle.Fill,
-            ScrollBars = From.ScrollBars.Vertical, BorderStyle = From.BorderStyle.None, BackColor = BackColor, ForeColor = ForeColor };
-        var host = new From.Panel { Dock = From.DockStyle.Fill, Padding = new From.Padding(16, 4, 16, 8) };
+        var title = new Forms.Label { Text = "Não foi possível preparar o jogo", Dock = Forms.DockStyle.Top, Height = 50,
+            Padding = new Forms.Padding(16), Font = new System.Drawing.Font("Segoe UI", 12, System.Drawing.FontStyle.Bold) };
+        var box = new Forms.TextBox { Text = message, Multiline = true, ReadOnly = true, Dock = Forms.DockStyle.Fill,
+            ScrollBars = Forms.ScrollBars.Vertical, BorderStyle = Forms.BorderStyle.None, BackColor = BackColor, ForeColor = ForeColor };
+        var host = new Forms.Panel { Dock = Forms.DockStyle.Fill, Padding = new Forms.Padding(16, 4, 16, 8) };
         host.Controls.Add(box);
-        var buttons = new From.FlowLayoutPanel { Dock = From.DockStyle.Bottom, Height = 54, Padding = new From.Padding(10),
-            FlowDirection = From.FlowDirection.RightToLeft };
-        var ok = new From.Button { Text = "Entendi", Width = 115, Height = 32, DialogResult = From.DialogResult.OK };
-        var copy = new From.Button { Text = "Copiar erro", Width = 125, Height = 32 };
+        var buttons = new Forms.FlowLayoutPanel { Dock = Forms.DockStyle.Bottom, Height = 54, Padding = new Forms.Padding(10),
+            FlowDirection = Forms.FlowDirection.RightToLeft };
+        var ok = new Forms.Button { Text = "Entendi", Width = 115, Height = 32, DialogResult = Forms.DialogResult.OK };
+        var copy = new Forms.Button { Text = "Copiar erro", Width = 125, Height = 32 };
         copy.Click += delegate {
-            try { From.Clipboard.SetText(message); copy.Text = "Copiado"; }
+            try { Forms.Clipboard.SetText(message); copy.Text = "Copiado"; }
             catch { copy.Text = "Tente novamente"; }
         };
         buttons.Controls.Add(ok);
