@@ -91,7 +91,7 @@ public static class Entry
         bool openInstalled = false;
         // The Local\ prefix scopes this mutex to the current session, so a second launcher in the
         // same session exits while other sessions are not blocked.
-        using (var single = new System.Threading.Mutex(false, @"Local\UndergroundMultiplayer-Launcher")) {
+        using (var single = new System.Threading.Mutex(false, SelfUpdate.MutexName)) {
             bool owns;
             // An abandoned mutex means the previous holder ended without releasing it; this thread
             // still acquires it, so it counts as owned.
