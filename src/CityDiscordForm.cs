@@ -114,7 +114,7 @@ public sealed class CityDiscordForm : Form
         // Clears any earlier flow so that closing cannot cancel a stale one.
         flow = null;
         try {
-            DiscordConnectInfo result=null; await Task.Run(()=>result=PlatformApi.Request<DiscordConnectInfo>(city,"/discord/connect/start",new { server_id=city.ServerId },session.token));
+            DiscordConnectInfo result=await Task.Run(()=>PlatformApi.Request<DiscordConnectInfo>(city,"/discord/connect/start",new { server_id=city.ServerId },session.token));
             if(Gone)return;
             DiscordUi.Verify(city, session, result, true);
             if(result.linked){ ShowLinked(); DiscordUi.OpenCommunity(); return; }

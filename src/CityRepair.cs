@@ -83,7 +83,7 @@ public static class CityRepair {
             string n=e.FullName.Replace('\\','/'); PackageInstaller.SafePath(root,n);
             // The upper 16 bits of the external attributes hold a Unix mode, and 0xA000 marks a
             // symbolic link. The running total is checked entry by entry against the 8 GiB limit.
-            if (m.ContainsKey(n) || (((int)e.ExternalAttributes>>16)&0xF000)==0xA000 || e.Length<0 || (total+=e.Length)>ByteLimit) throw new InvalidDataException("Conteúdo inválido no pacote.");
+            if (m.ContainsKey(n) || ((e.ExternalAttributes>>16)&0xF000)==0xA000 || e.Length<0 || (total+=e.Length)>ByteLimit) throw new InvalidDataException("Conteúdo inválido no pacote.");
             m.Add(n,e);
         }
         return m;
@@ -108,7 +108,7 @@ public static class CityRepair {
         var all = manifestFiles.Concat(new[]{new FileHash{path=Manifest,sha256=hash}}).ToArray();
         ValidateFiles(all, root);
         foreach (var f in all) if (!entries.ContainsKey(f.path.Replace('\\','/'))) throw new InvalidDataException("Arquivo listado ausente no pacote: "+f.path);
-        var r = new RepairReceipt{schema=1,hash=c.sha256,bytes=c.bytes,files=all}; return r;
+        return new RepairReceipt{schema=1,hash=c.sha256,bytes=c.bytes,files=all};
     }
     static List<FileHash> Differences(RepairReceipt r, string root, CancellationToken cancel, Action<int,string> progress) {
         var changed=new List<FileHash>(); int n=0;

@@ -165,7 +165,7 @@ public static class PackageInstaller
                 string path;
                 try { path = SafePath(destination, entry.FullName); } catch (ArgumentException) { throw new InvalidDataException("Caminho inválido no pacote: " + entry.FullName); }
                 // 0xA000 in the Unix mode bits marks a symbolic link.
-                if (!seen.Add(path) || (((int)entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || (total += entry.Length) > ByteLimit)
+                if (!seen.Add(path) || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || (total += entry.Length) > ByteLimit)
                     throw new InvalidDataException("Conteúdo inválido no pacote: " + entry.FullName);
                 entries.Add(new KeyValuePair<string, ZipArchiveEntry>(path, entry));
             }

@@ -206,7 +206,7 @@ public sealed class PlatformWindow : Form {
         SessionInfo old=Session;
         if(old!=null){
             Busy(true, false);
-            try{ PlayerInfo player=await System.Threading.Tasks.Task.Run(()=>PlatformApi.Request<PlayerInfo>(city,"/me",null,old.token)); return true; }
+            try{ await System.Threading.Tasks.Task.Run(()=>PlatformApi.Request<PlayerInfo>(city,"/me",null,old.token)); return true; }
             catch(CityApiException exception){ if(exception.Status!=401) throw; sessions.Remove(city.Key); RenderCity(); }
             finally{ Busy(false, false); }
         }
@@ -280,9 +280,9 @@ public sealed class PlatformWindow : Form {
             if(!launch && exists) {
                 if(!await EnsureSession()) return;
                 SessionInfo checkSession=Session;
-                Busy(true, true); cancellation=new CancellationTokenSource(); CancellationToken check_token=cancellation.Token;
+                Busy(true, true); cancellation=new CancellationTokenSource(); CancellationToken checkToken=cancellation.Token;
                 // With no session, repair receives an empty token.
-                int repaired=await System.Threading.Tasks.Task.Run(()=>PreparationDiagnostics.Step("repair",()=>CityRepair.VerifyAndRepair(city,release,checkSession==null?"":checkSession.token,settings.library,installed,check_token,Progress)));
+                await System.Threading.Tasks.Task.Run(()=>PreparationDiagnostics.Step("repair",()=>CityRepair.VerifyAndRepair(city,release,checkSession==null?"":checkSession.token,settings.library,installed,checkToken,Progress)));
                 status.Text=city.Name+" está atualizada. Arquivos verificados e reparados quando necessário.";
                 return;
             }
@@ -310,7 +310,7 @@ public sealed class PlatformWindow : Form {
         catch(Exception exception){ status.Text=cancellation!=null&&cancellation.IsCancellationRequested?"Cancelado. Você pode continuar o download depois.":exception.Message;
             // Catch runs before finally, so cancellation is still set here. A failure report is
             // built only with a catalog and a session, and never for a cancelled run.
-            if(catalog!=null&&Session!=null&&(cancellation==null||!cancellation.IsCancellationRequested)){ DiagnosticEvent failure=RemoteDiagnostics.New(catalog,Guid.NewGuid().ToString("N"),"prepare_failed");failure.code=RemoteDiagnostics.ErrorCode(exception);failure.preparation=PreparationDiagnostics.Capture(exception);PreparationDiagnostics.LocalRecord(failure,exception);CityDefinition diagCity=selected;SessionInfo diagSession=Session;RemoteDiagnostics.ReportLater(diagCity,diagSession,failure);status.Text="Não foi possível preparar o jogo. Registro: "+failure.id;PreparationDiagnostics.Show(this,exception,failure);} }
+            if(catalog!=null&&Session!=null&&(cancellation==null||!cancellation.IsCancellationRequested)){ DiagnosticEvent failure=RemoteDiagnostics.New(catalog,Guid.NewGuid().ToString("N"),"prepare_failed");failure.code=RemoteDiagnostics.ErrorCode(exception);failure.preparation=PreparationDiagnostics.Capture(exception);PreparationDiagnostics.LocalRecord(failure,exception);RemoteDiagnostics.ReportLater(selected,Session,failure);status.Text="Não foi possível preparar o jogo. Registro: "+failure.id;PreparationDiagnostics.Show(this,exception,failure);} }
         finally{ working=false; if(cancellation!=null){cancellation.Dispose();cancellation=null;} if(!IsDisposed){Busy(false, false);RenderCity();bar.Value=0;} }
     }
 

@@ -152,8 +152,7 @@ public static class PreparationDiagnostics
     }
     public static void Show(Forms.IWin32Window owner, Exception ex, DiagnosticEvent ev)
     {
-        string text = UserText(ex, ev);
-        using (var f = new PreparationErrorForm(text, ev.cityName)) f.ShowDialog(owner);
+        using (var f = new PreparationErrorForm(UserText(ex, ev), ev.cityName)) f.ShowDialog(owner);
     }
 }
 

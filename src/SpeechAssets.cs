@@ -27,7 +27,7 @@ public static class SpeechAssets {
             uint size=BigEndian(r), count=BigEndian(r), first=BigEndian(r);
             // The size must equal the file length. The 16-byte minimum for first is magic plus
             // three 4-byte fields.
-            if((long)size!=fs.Length || count<4 || count>10000 || first<16 || first>4194304 || first>size) return false;
+            if(size!=fs.Length || count<4 || count>10000 || first<16 || first>4194304 || first>size) return false;
             HashSet<string> names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Each entry needs 8 bytes plus a name byte before first. Names are NUL-terminated
             // printable ASCII of up to 260 characters. Data must fit in the file, paths cannot be
@@ -39,8 +39,7 @@ public static class SpeechAssets {
     static string[] Sources(string game) {
         // A valid sdat.viv takes precedence over loose files.
         string big=PackageInstaller.SafePath(game,"SDATA/sdat.viv"); if(ValidArchive(big)) return new[]{"SDATA/sdat.viv"};
-        var dirs=new[]{"SPEECH","SOUND/SPEECH"};
-        foreach(var d in dirs) { string dir=PackageInstaller.SafePath(game,d); if(!Directory.Exists(dir)) continue;
+        foreach(var d in new[]{"SPEECH","SOUND/SPEECH"}) { string dir=PackageInstaller.SafePath(game,d); if(!Directory.Exists(dir)) continue;
             HashSet<string> names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Zero-length files are ignored.
             foreach(string p in Directory.GetFiles(dir)) { string safe=PackageInstaller.SafePath(game,d+"/"+Path.GetFileName(p)); if(new FileInfo(safe).Length>0) names.Add(Path.GetFileName(safe)); }

@@ -15,9 +15,8 @@ public sealed class StartupProgress
     public static StartupProgress Parse(string text)
     {
         var p = new StartupProgress();
-        foreach (string raw in text.Split(new[] { '\n' }))
+        foreach (string l in text.Split(new[] { '\n' }))
         {
-            string l = raw;
             if (!l.StartsWith("AUTOJOIN: ", StringComparison.Ordinal)) continue;
             if (l.StartsWith("AUTOJOIN: requested explicit RPTESTE profile loading.")) p.Phase = Math.Max(p.Phase, 2);
             if (l.StartsWith("AUTOJOIN: successful profile load applied and acknowledged.")) p.Phase = Math.Max(p.Phase, 3);
