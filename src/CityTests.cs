@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 
 /// <summary>
-/// One check for each job the other test modes leave out, each through the code the program runs.
+/// One check for each feature the other test modes leave out, each through the code the program runs.
 /// </summary>
 public static class CityTests
 {
